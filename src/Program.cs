@@ -7,8 +7,8 @@ internal class Program
 {
     private struct SetupPaths
     {
-        public string root;
-        public string game;
+        public string Root;
+        public string GamePath;
         public string CuePath;
     }
 
@@ -44,21 +44,21 @@ internal class Program
 
     private static int Main(string[] args)
     {
-        SetupPaths e;
-        e.root = AppContext.BaseDirectory;
-        e.game = Path.Combine(e.root, "build", "JetMoto2Recomp.exe");
-        e.CuePath = Path.Combine(e.root, "disc", "Jet Moto 2 - Championship Edition (USA).cue");
+        SetupPaths paths;
+        paths.Root = AppContext.BaseDirectory;
+        paths.GamePath = Path.Combine(paths.Root, "build", "JetMoto2Recomp.exe");
+        paths.CuePath = Path.Combine(paths.Root, "disc", "Jet Moto 2 - Championship Edition (USA).cue");
 
         bool force = args.Contains("--rebuild", StringComparer.OrdinalIgnoreCase);
-        string? kit = ReadTrimmedFile(Path.Combine(e.root, "version.txt"));
-        string stamp = Path.Combine(e.root, "build", ".kit-version");
+        string? kit = ReadTrimmedFile(Path.Combine(paths.Root, "version.txt"));
+        string stamp = Path.Combine(paths.Root, "build", ".kit-version");
 
         // Fixups are text substitutions in generated/, so a game already built from an older kit keeps
         // missing them until it is rebuilt.
-        bool upgraded = File.Exists(e.game) && kit is not null && ReadTrimmedFile(stamp) != kit;
+        bool upgraded = File.Exists(paths.GamePath) && kit is not null && ReadTrimmedFile(stamp) != kit;
         // With no version.txt there is no upgrade check, and only a missing game or --rebuild
         // triggers setup.
-        if (force || upgraded || !File.Exists(e.game))
+        if (force || upgraded || !File.Exists(paths.GamePath))
         {
             AllocConsole();
             Console.Title = "Jet Moto 2 Recompiled - setup";
@@ -68,13 +68,13 @@ internal class Program
                 Console.WriteLine("Your settings, cheats and memory cards in build\\ are kept.");
                 Console.WriteLine();
             }
-            if (Setup(ref e))
+            if (Setup(ref paths))
             {
                 // The stamp is written only after a successful setup, so a failed rebuild is tried
                 // again on the next launch.
                 if (kit is not null) File.WriteAllText(stamp, kit);
             }
-            else if (upgraded && !force && File.Exists(e.game))
+            else if (upgraded && !force && File.Exists(paths.GamePath))
             {
                 Console.WriteLine();
                 Console.WriteLine("The rebuild did not finish, so the previous build will start instead.");
@@ -90,8 +90,8 @@ internal class Program
             }
         }
 
-        ProcessStartInfo start = new ProcessStartInfo(e.game);
-        start.WorkingDirectory = Path.GetDirectoryName(e.game)!;
+        ProcessStartInfo start = new ProcessStartInfo(paths.GamePath);
+        start.WorkingDirectory = Path.GetDirectoryName(paths.GamePath)!;
         start.UseShellExecute = false;
         using Process? game = Process.Start(start);
         try
@@ -104,18 +104,18 @@ internal class Program
         return 0;
     }
 
-    private static bool Setup(ref SetupPaths e)
+    private static bool Setup(ref SetupPaths paths)
     {
         Console.WriteLine("Jet Moto 2 Recompiled - first-run setup");
         Console.WriteLine("This recompiles the game from your own disc image. It takes a few minutes.");
         Console.WriteLine();
 
-        if (!File.Exists(e.CuePath))
+        if (!File.Exists(paths.CuePath))
         {
             Console.WriteLine("Disc image not found. Copy your dump of");
             Console.WriteLine("  Jet Moto 2 - Championship Edition (USA)   [SCUS-94167, 17 tracks]");
             Console.WriteLine("into this folder, keeping the Redump file names:");
-            Console.WriteLine("  " + Path.Combine(e.root, "disc"));
+            Console.WriteLine("  " + Path.Combine(paths.Root, "disc"));
             Console.WriteLine("The cue must be named: Jet Moto 2 - Championship Edition (USA).cue");
             return false;
         }
@@ -126,7 +126,7 @@ internal class Program
             Console.WriteLine("or run:  winget install Microsoft.DotNet.SDK.10");
             return false;
         }
-        string recompiler = Path.Combine(e.root, "RecompOne", "RecompOne.Recompiler");
+        string recompiler = Path.Combine(paths.Root, "RecompOne", "RecompOne.Recompiler");
         if (!Directory.Exists(recompiler))
         {
             Console.WriteLine("RecompOne sources are missing. In a git checkout run:");
@@ -135,33 +135,33 @@ internal class Program
         }
 
         if (!Run("1/3  Building the recompiler", "dotnet",
-                 ["build", recompiler, "-c", "Release", "--nologo", "-v", "q"], ref e)) return false;
+                 ["build", recompiler, "-c", "Release", "--nologo", "-v", "q"], ref paths)) return false;
         if (!Run("2/3  Recompiling the game from the disc", Path.Combine(recompiler, "bin", "Release", "net10.0", "recompone.exe"),
-                 [Path.Combine(e.root, "config", "JetMoto2.json")], ref e)) return false;
+                 [Path.Combine(paths.Root, "config", "JetMoto2.json")], ref paths)) return false;
         // Fixups edit files in generated/, so they must run before the game build.
-        if (!ApplyFixups(ref e)) return false;
+        if (!ApplyFixups(ref paths)) return false;
         if (!Run("3/3  Building the game", "dotnet",
-                 ["build", Path.Combine(e.root, "JetMoto2Recomp.csproj"),
-                  "-c", "Release", "-o", Path.Combine(e.root, "build"), "--nologo", "-v", "q"], ref e)) return false;
+                 ["build", Path.Combine(paths.Root, "JetMoto2Recomp.csproj"),
+                  "-c", "Release", "-o", Path.Combine(paths.Root, "build"), "--nologo", "-v", "q"], ref paths)) return false;
 
         // Every tool can exit with 0 and setup still fails if no game executable was produced.
-        return File.Exists(e.game);
+        return File.Exists(paths.GamePath);
     }
 
     /// <summary>Runs one tool and waits. All of its output goes to setup.log; error lines, progress lines and
     /// standard error also go to the window.</summary>
-    private static bool Run(string title, string exe, string[] arguments, ref SetupPaths e)
+    private static bool Run(string title, string exe, string[] arguments, ref SetupPaths paths)
     {
         Console.WriteLine("== " + title);
         ProcessStartInfo start = new ProcessStartInfo(exe)
         {
-            WorkingDirectory = e.root, UseShellExecute = false,
+            WorkingDirectory = paths.Root, UseShellExecute = false,
             RedirectStandardOutput = true, RedirectStandardError = true,
         };
         foreach (string argument in arguments) start.ArgumentList.Add(argument);
 
         using Process? tool = Process.Start(start);
-        string log = Path.Combine(e.root, "setup.log");
+        string log = Path.Combine(paths.Root, "setup.log");
         using StreamWriter writer = new StreamWriter(log, append: true);
 
         LogWriter sink = new LogWriter(writer);
@@ -181,15 +181,15 @@ internal class Program
 
     /// <summary>Replaces each fixup's find text where it occurs shortly after its anchor. Already-applied files
     /// are left alone, so setup can be re-run, and a moved anchor stops the build rather than silently skipping the fix.</summary>
-    private static bool ApplyFixups(ref SetupPaths e)
+    private static bool ApplyFixups(ref SetupPaths paths)
     {
-        JsonElement fixups = JsonDocument.Parse(File.ReadAllText(Path.Combine(e.root, "config", "fixups.json"))).RootElement;
+        JsonElement fixups = JsonDocument.Parse(File.ReadAllText(Path.Combine(paths.Root, "config", "fixups.json"))).RootElement;
         foreach (JsonElement f in fixups.EnumerateArray())
         {
             FixupEntry fx;
             fx.Element = f;
 
-            string path = Path.Combine(e.root, "generated", Get("file", ref fx));
+            string path = Path.Combine(paths.Root, "generated", Get("file", ref fx));
             string text = File.ReadAllText(path);
             // If the replacement text is already present anywhere in the file, the fixup counts as
             // applied, so a re-run leaves the file unchanged.
