@@ -12,11 +12,6 @@ internal class Program
         public string CuePath;
     }
 
-    private struct FixupEntry
-    {
-        public JsonElement Element;
-    }
-
     private sealed class LogWriter(StreamWriter writer)
     {
         public void WriteLogLine(string? line, bool show)
@@ -184,35 +179,32 @@ internal class Program
     private static bool ApplyFixups(ref SetupPaths paths)
     {
         JsonElement fixups = JsonDocument.Parse(File.ReadAllText(Path.Combine(paths.Root, "config", "fixups.json"))).RootElement;
-        foreach (JsonElement f in fixups.EnumerateArray())
+        foreach (JsonElement fixup in fixups.EnumerateArray())
         {
-            FixupEntry fx;
-            fx.Element = f;
-
-            string path = Path.Combine(paths.Root, "generated", Get("file", ref fx));
+            string path = Path.Combine(paths.Root, "generated", Get("file", fixup));
             string text = File.ReadAllText(path);
             // If the replacement text is already present anywhere in the file, the fixup counts as
             // applied, so a re-run leaves the file unchanged.
-            if (text.Contains(Get("replace", ref fx))) continue;
-            int at = text.IndexOf(Get("after", ref fx), StringComparison.Ordinal);
+            if (text.Contains(Get("replace", fixup))) continue;
+            int at = text.IndexOf(Get("after", fixup), StringComparison.Ordinal);
             // The search for the find text starts at the anchor, so an earlier occurrence in the
             // file is never the one replaced.
-            int found = at < 0 ? -1 : text.IndexOf(Get("find", ref fx), at, StringComparison.Ordinal);
+            int found = at < 0 ? -1 : text.IndexOf(Get("find", fixup), at, StringComparison.Ordinal);
             // The find text must start within 200 characters of the anchor's start. For example,
             // with the anchor at 1000, a match at 1150 is replaced, but one at 1250 stops setup.
             if (found < 0 || found - at > 200)
             {
-                Console.WriteLine($"   fixup not found in {Get("file", ref fx)}: {Get("after", ref fx)} ... {Get("find", ref fx)}");
+                Console.WriteLine($"   fixup not found in {Get("file", fixup)}: {Get("after", fixup)} ... {Get("find", fixup)}");
                 return false;
             }
             // Only the first match after the anchor is replaced, and the file is rewritten once
             // for each fixup.
-            File.WriteAllText(path, string.Concat(text.AsSpan(0, found), Get("replace", ref fx), text.AsSpan(found + Get("find", ref fx).Length)));
+            File.WriteAllText(path, string.Concat(text.AsSpan(0, found), Get("replace", fixup), text.AsSpan(found + Get("find", fixup).Length)));
         }
         return true;
     }
 
-    private static string Get(string name, ref FixupEntry e) => e.Element.GetProperty(name).GetString()!;
+    private static string Get(string name, JsonElement fixup) => fixup.GetProperty(name).GetString()!;
 
     internal static string? ReadTrimmedFile(string path)
     {
