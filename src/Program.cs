@@ -27,11 +27,11 @@ internal class Program
         /// A line goes to the window when it contains "error" in any case or starts with
         /// "[RecompOne]". Every line goes to the log.
         /// </summary>
-        public void OnOutputReceived(object s, DataReceivedEventArgs e) =>
+        public void OnOutputReceived(object sender, DataReceivedEventArgs e) =>
             WriteLogLine(e.Data, e.Data?.Contains("error", StringComparison.OrdinalIgnoreCase) == true ||
                                  e.Data?.StartsWith("[RecompOne]") == true);
 
-        public void OnErrorReceived(object s, DataReceivedEventArgs e) => WriteLogLine(e.Data, true);
+        public void OnErrorReceived(object sender, DataReceivedEventArgs e) => WriteLogLine(e.Data, true);
     }
 
     [System.Runtime.InteropServices.DllImport("kernel32.dll")]
@@ -45,12 +45,12 @@ internal class Program
         paths.CuePath = Path.Combine(paths.Root, "disc", "Jet Moto 2 - Championship Edition (USA).cue");
 
         bool force = args.Contains("--rebuild", StringComparer.OrdinalIgnoreCase);
-        string? kit = ReadTrimmedFile(Path.Combine(paths.Root, "version.txt"));
+        string? kitVersion = ReadTrimmedFile(Path.Combine(paths.Root, "version.txt"));
         string stamp = Path.Combine(paths.Root, "build", ".kit-version");
 
         // Fixups are text substitutions in generated/, so a game already built from an older kit keeps
         // missing them until it is rebuilt.
-        bool upgraded = File.Exists(paths.GamePath) && kit is not null && ReadTrimmedFile(stamp) != kit;
+        bool upgraded = File.Exists(paths.GamePath) && kitVersion is not null && ReadTrimmedFile(stamp) != kitVersion;
         // With no version.txt there is no upgrade check, and only a missing game or --rebuild
         // triggers setup.
         if (force || upgraded || !File.Exists(paths.GamePath))
@@ -59,7 +59,7 @@ internal class Program
             Console.Title = "Jet Moto 2 Recompiled - setup";
             if (upgraded && !force)
             {
-                Console.WriteLine("Updated to " + kit + ": rebuilding the game so the update takes effect.");
+                Console.WriteLine("Updated to " + kitVersion + ": rebuilding the game so the update takes effect.");
                 Console.WriteLine("Your settings, cheats and memory cards in build\\ are kept.");
                 Console.WriteLine();
             }
@@ -67,7 +67,7 @@ internal class Program
             {
                 // The stamp is written only after a successful setup, so a failed rebuild is tried
                 // again on the next launch.
-                if (kit is not null) File.WriteAllText(stamp, kit);
+                if (kitVersion is not null) File.WriteAllText(stamp, kitVersion);
             }
             else if (upgraded && !force && File.Exists(paths.GamePath))
             {
@@ -211,7 +211,7 @@ internal class Program
         try
         {
             // Returns null when the file is missing or unreadable. Trimming drops a trailing
-            // newline that would otherwise never match the kit string.
+            // newline that would otherwise never match the kit version.
             return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
         }
         catch { return null; }
